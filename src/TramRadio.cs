@@ -316,10 +316,10 @@ namespace TramRadio
                 if (lobby.IsOwner) return;
                 // The v2 key carries current data; if only v1 exists, the host runs an
                 // incompatible version.
-                string raw = lobby.Read("example.tramradio.v2");
+                string raw = lobby.Read();
                 if (raw.Length == 0)
                 {
-                    networkStatus = lobby.Read("example.tramradio.v1").Length > 0
+                    networkStatus = lobby.Read(LobbyBridge.LegacyKey).Length > 0
                         ? "Host uses 1.0.0: update ALL players to 1.0.1" : "Waiting for host heartbeat";
                     return;
                 }
@@ -649,7 +649,7 @@ namespace TramRadio
 
         private void Message(string text) { status = text; LoggerInstance.Msg(text); }
 
-        private static string Hierarchy(Transform t)
+        internal static string Hierarchy(Transform t)
         {
             string value = t.name;
             while (t.parent != null) { t = t.parent; value = t.name + "/" + value; }
