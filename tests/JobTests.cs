@@ -162,14 +162,14 @@ namespace TramRadio
         [Fact]
         public void RescanSeesAddedAndRemovedFilesAndDropsAGoneSelection()
         {
-            Music("Mods/a.wav", "tone.wav");
-            Music("Mods/b.ogg", "tone.ogg");
+            Music("Mods/a.ogg", "long.ogg");
+            Music("Mods/b.wav", "tone.wav");
             Start();
             Press("F7");
             Until(() => Radio.isPlaying);
-            File.Delete(Path.Combine(game, "Mods", "a.wav"));
+            File.Delete(Path.Combine(game, "Mods", "a.ogg"));
             Music("Mods/Music/c.mp3", "tone.mp3");
-            Music("Mods/Music/d.ogg", "long.ogg");
+            Music("Mods/Music/d.ogg", "tone.ogg");
             Press("F9");
             Until(() => Log.Contains("3 track(s)"));
             Run(0.2f);
@@ -269,11 +269,11 @@ namespace TramRadio
             Assert.InRange(Radio.time - state.Expected(1.7e9 + Time.realtimeSinceStartup), -0.3, 0.3);
             Press("F6");
             Assert.Contains("Only the connected Steam lobby owner controls playback.", Hud);
-            state.Position = 7; state.Stamp = 1.7e9 + Time.realtimeSinceStartup; state.Revision++;
+            state.Position = 5; state.Stamp = 1.7e9 + Time.realtimeSinceStartup; state.Revision++;
             Publish(LobbyBridge.Key, state.Encode());
             Run(0.5f);
-            Assert.True(Radio.time < 5);
-            Until(() => Radio.time > 7);
+            Assert.True(Radio.time < 4);
+            Until(() => Radio.time > 6);
             Assert.True(Radio.isPlaying);
         }
 
