@@ -17,21 +17,23 @@ namespace TramRadio
             Root = new GameObject("TramRadio");
             Root.transform.SetParent(anchor, false);
             // The art is a blank placeholder: a plain box resting on the placement point.
-            GameObject body = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            body.name = "Body";
-            body.transform.SetParent(Root.transform, false);
-            body.transform.localPosition = new Vector3(0, 0.075f, 0);
-            body.transform.localScale = new Vector3(0.3f, 0.15f, 0.12f);
-            lamp = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            lamp.name = "Lamp";
-            lamp.transform.SetParent(Root.transform, false);
-            lamp.transform.localPosition = new Vector3(0.11f, 0.12f, 0.061f);
-            lamp.transform.localScale = new Vector3(0.02f, 0.02f, 0.02f);
+            Part(PrimitiveType.Cube, "Body", new Vector3(0, 0.075f, 0), new Vector3(0.3f, 0.15f, 0.12f));
+            lamp = Part(PrimitiveType.Sphere, "Lamp", new Vector3(0.11f, 0.12f, 0.061f), new Vector3(0.02f, 0.02f, 0.02f));
             lamp.SetActive(false);
             Source = Root.AddComponent<AudioSource>();
             // Playback is started by the mod only, once the state says so.
             Source.playOnAwake = false;
             Source.loop = false;
+        }
+
+        private GameObject Part(PrimitiveType shape, string name, Vector3 position, Vector3 scale)
+        {
+            GameObject part = GameObject.CreatePrimitive(shape);
+            part.name = name;
+            part.transform.SetParent(Root.transform, false);
+            part.transform.localPosition = position;
+            part.transform.localScale = scale;
+            return part;
         }
 
         /// <summary>The state's offset is console-local, as PlaceInFront stores it.</summary>

@@ -114,13 +114,10 @@ namespace TramRadio
 
         internal void Observe(ulong lobby, ulong owner, bool sessionActive, float realtime)
         {
-            if (lobby == 0 || owner == 0)
+            if ((lobby == 0 || owner == 0) && sessionActive && Lobby != 0)
             {
-                if (sessionActive && Lobby != 0)
-                {
-                    if (float.IsNaN(missingSince)) missingSince = realtime;
-                    if (realtime - missingSince < Grace) return;
-                }
+                if (float.IsNaN(missingSince)) missingSince = realtime;
+                if (realtime - missingSince < Grace) return;
             }
             Lobby = lobby; Owner = owner; missingSince = float.NaN;
         }

@@ -20,7 +20,7 @@ namespace TramRadio
         // A tram cab: full volume within reach, silent a carriage length away.
         internal float NearDistance = 2, MaxDistance = 15, ControlDistance = 3;
 
-        private static FieldInfo[] Fields =>
+        private static readonly FieldInfo[] Fields =
             typeof(Settings).GetFields(BindingFlags.Instance | BindingFlags.NonPublic);
 
         /// <summary>A missing file keeps the defaults; a bad value keeps that key's default.</summary>
