@@ -63,23 +63,23 @@ namespace TramRadio
             // from the shared server time.
             Now = clock.Update(Convert.ToUInt32(getTime.Invoke(null, null)), Time.realtimeSinceStartup);
 
-            var handled = GameBridge.Member(GameBridge.Member(GameBridge.Hub, "steamInviteDispatcher"), "joinedLobbyID");
-            var current = GameBridge.SteamId(handled);
+            var handle = GameBridge.Member(GameBridge.Member(GameBridge.Hub, "steamInviteDispatcher"), "joinedLobbyID");
+            var current = GameBridge.SteamId(handle);
             // The dispatcher can report no lobby while the session is still running. The last
             // known handle is kept in that case.
             if (current == 0 && GameBridge.SessionActive && lobby != null)
             {
-                handled = lobby;
+                handle = lobby;
                 current = GameBridge.SteamId(lobby);
             }
             // The owner is only queried when there is a lobby to query.
-            var owner = current != 0 ? (ulong)GameBridge.SteamId(getOwner.Invoke(null, new[] { handled })) : 0UL;
+            var owner = current != 0 ? GameBridge.SteamId(getOwner.Invoke(null, new[] { handle })) : 0UL;
             binding.Observe(current, owner, GameBridge.SessionActive, Time.realtimeSinceStartup);
 
             // With a lobby and an owner, the handle is kept and data can flow.
             if (current != 0 && owner != 0)
             {
-                lobby = handled;
+                lobby = handle;
                 Available = SelfId != 0;
             }
             else if (!InLobby)

@@ -336,15 +336,15 @@ namespace TramRadio
                 }
                 // Reload only when the token or the track changes. Otherwise the state is replaced
                 // while the loaded clip keeps playing.
-                bool current = state.Token != parsed.Token;
+                bool newToken = state.Token != parsed.Token;
                 bool differentTrack = state.Hash != parsed.Hash;
-                if (current | differentTrack) { ReleaseClip(); missingHash = ""; }
+                if (newToken || differentTrack) { ReleaseClip(); missingHash = ""; }
                 // lastReceived is set only after Accept succeeds, so a rejected payload is parsed
                 // again on the next poll.
                 state = parsed; lastReceived = raw;
                 index = tracks.FindIndex(track => track.Hash == state.Hash);
                 networkStatus = "SYNC / receiving";
-                if (current | differentTrack) status = state.Title;
+                if (newToken || differentTrack) status = state.Title;
             }
             catch (Exception ex)
             {
